@@ -212,7 +212,7 @@ namespace Viewer2000
          int stride=originalWidth*4;
 
          byte[] pixelData = new byte[stride * originalHeight];
-         bitmapImage.CopyPixels(pixelData, stride, 0);
+         new FormatConvertedBitmap(bitmapImage, PixelFormats.Bgra32, null, 0).CopyPixels(pixelData, stride, 0);
 
          return BitmapSource.Create(originalWidth, originalHeight, targetDpi, targetDpi, PixelFormats.Bgra32, null, pixelData, stride);
       }
