@@ -329,8 +329,8 @@ namespace Viewer2000
                double dXInTargetPixels=targetNow.Value.X-targetBefore.Value.X;
                double dYInTargetPixels=targetNow.Value.Y-targetBefore.Value.Y;
 
-               double multiplicatorX=e.ExtentWidth/img.Width;
-               double multiplicatorY=e.ExtentHeight/img.Height;
+               double multiplicatorX=e.ExtentWidth/img.ActualWidth;
+               double multiplicatorY=e.ExtentHeight/img.ActualHeight;
 
                double newOffsetX=scrollViewer.HorizontalOffset-dXInTargetPixels*multiplicatorX;
                double newOffsetY=scrollViewer.VerticalOffset-dYInTargetPixels*multiplicatorY;
