@@ -75,7 +75,7 @@ namespace Viewer2000
          List<string> exts=GetExtensions();
          foreach (string ext in exts)
          {
-            fileNames.AddRange(Directory.GetFiles(Path.GetDirectoryName(currentFileName), "*."+ext));
+            fileNames.AddRange(Directory.GetFiles(Path.GetDirectoryName(currentFileName), "*."+ext).Where(f => Path.GetExtension(f).TrimStart('.').ToLower()==ext));
          }
       }
 
