@@ -35,6 +35,7 @@ namespace Viewer2000
                          .FirstOrDefault();
          if (File.Exists(currentFileName) && IsSupportedExt())
          {
+            currentFileName=Path.GetFullPath(currentFileName);
             // get temp image path from registry
             tempImage=Convert.ToString(Registry.GetValue("HKEY_CURRENT_USER\\Software\\Sample Author\\Viewer2000", "optional ramdisk path", @"R:\"));
             if (!Directory.Exists(tempImage)) // ramdisk path invalid, get system temp
