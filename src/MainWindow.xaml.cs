@@ -124,9 +124,8 @@ namespace Viewer2000
 
       public void OnPropertyChanged(string propName)
       {
-         PropertyChangedEventArgs e=new PropertyChangedEventArgs(propName);
          if (PropertyChanged!=null)
-            PropertyChanged(this, e);
+            PropertyChanged(this, new PropertyChangedEventArgs(propName));
       }
 
       int Expand()
