@@ -156,14 +156,14 @@ namespace Viewer2000
          {
             if (index<fileNames.Count-changeBy)
             {
-               currentFileName=fileNames[index+=changeBy];
+               currentFileName=fileNames[index+changeBy];
                PerformChange();
             }
          } else
          {
             if (index>=changeBy)
             {
-               currentFileName=fileNames[index-=changeBy];
+               currentFileName=fileNames[index-changeBy];
                PerformChange();
             }
          }
